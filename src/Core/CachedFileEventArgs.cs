@@ -1,0 +1,9 @@
+using System;
+
+namespace Parrot.Core
+{
+	public class CachedFileEventArgs : EventArgs
+	{
+		public string FilePath { get; set; }
+	}
+}
