@@ -62,6 +62,7 @@ namespace Parrot.Cache
 						{
 							memoryStream.Write(buffer, 0, read);
 						}
+						CacheStorageFactory.Instance.OnGotFile(new CachedFileEventArgs{ FilePath = path});
 						return memoryStream.ToArray();
 					}
 				}
@@ -90,7 +91,7 @@ namespace Parrot.Cache
 			var store = GetStore();
 			foreach (var directory in store.GetDirectoryNames())
 			{
-				foreach (var file in store.GetFileNames(directory))
+				foreach (var file in store.GetFileNames(directory + "/*"))
 				{
 					var lastRead = store.GetLastWriteTime(directory + "/" + file).UtcDateTime;
 					var diff = DateTime.UtcNow - lastRead;

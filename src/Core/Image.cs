@@ -38,6 +38,7 @@ namespace Parrot.Core
 		public Image(Stream imageStream)
 		{
 			_image = System.Drawing.Image.FromStream(imageStream);
+			_bitmap = new Bitmap(_image);
 			Width = _image.Width;
 			Height = _image.Height;
 		}
@@ -45,6 +46,7 @@ namespace Parrot.Core
 		public Image(System.Drawing.Image image)
 		{
 			_image = image;
+			_bitmap = new Bitmap(_image);
 			Width = _image.Width;
 			Height = _image.Height;
 		}
@@ -52,6 +54,7 @@ namespace Parrot.Core
 		public Image(string path)
 		{
 			_image = System.Drawing.Image.FromFile(path);
+			_bitmap = new Bitmap(_image);
 			Width = _image.Width;
 			Height = _image.Height;
 		}
@@ -155,7 +158,7 @@ namespace Parrot.Core
 				graphics.SmoothingMode = SmoothingMode.HighQuality;
 				graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
 				
-				graphics.DrawImage(_image, 0, 0, outBitmap.Width, outBitmap.Height);
+				graphics.DrawImage(_bitmap, 0, 0, outBitmap.Width, outBitmap.Height);
 			}
 
 			_bitmap = outBitmap;

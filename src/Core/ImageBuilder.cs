@@ -125,6 +125,7 @@ namespace Parrot.Core
 
 		public ImageBuilder SaveTo(string filePath, string imageFormat = null, bool forceCorrectExtension = true)
 		{
+			_image = _uri != null ? OpenFromSource(_uri) : OpenFromSource(_mediaData);
 			if (_transformations.Any())
 			{
 				ApplyTransformations();

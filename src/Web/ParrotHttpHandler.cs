@@ -19,7 +19,8 @@ namespace Parrot.Web
 
 			if (mediaRoute == null)
 			{
-				return;
+				requestedPath = context.Request.Path;
+				mediaRoute = context.Request.QueryString.ToString();
 			}
 
 			mediaRoute = mediaRoute.Replace('+', '&');
