@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using Parrot.Cache;
 using Parrot.Core;
 using Xunit;
@@ -40,6 +41,7 @@ namespace Parrot.Tests
 		[Fact]
 		public void ResizeCropAndBothKeepTheRightPixels()
 		{
+			Assert.Equal(new Size(40, 20), Read(new ImageBuilder(_source).Get()).Size);
 			var resized = Read(new ImageBuilder(_source).Resize(10, 0).Get());
 			Assert.Equal(new Size(10, 5), resized.Size);
 			Assert.Equal(new Size(10, 5), Read(new ImageBuilder(_source).Resize(10, 10).Get()).Size);
@@ -98,6 +100,19 @@ namespace Parrot.Tests
 				CacheStorageFactory.Instance.StoredFile -= stored;
 				CacheStorageFactory.Instance.GotFile -= got;
 			}
+		}
+
+		[Fact]
+		public void CachedGetsOfOtherPathsKeepApart()
+		{
+			var paths = new[] { "a-\u00e6.png", "a-\u00f8.png", "pics.v2/source" }.Select(name => Path.Combine(_folder, name)).ToArray();
+			Directory.CreateDirectory(Path.Combine(_folder, "pics.v2"));
+			File.Copy(_source.LocalPath, paths[0]);
+			File.WriteAllBytes(paths[1], new ImageBuilder(_source).Crop(0, 0, 0, 20).Get().ImageData);
+			File.Copy(_source.LocalPath, paths[2]);
+			Assert.Equal(new Size(10, 5), Read(new ImageBuilder(new Uri(paths[0])).Resize(10, 0).Get()).Size);
+			Assert.Equal(new Size(10, 10), Read(new ImageBuilder(new Uri(paths[1])).Resize(10, 0).Get()).Size);
+			Assert.Equal(new Size(10, 5), Read(new ImageBuilder(new Uri(paths[2])).Resize(10, 0).Get()).Size);
 		}
 
 		[Fact]

@@ -91,6 +91,14 @@ namespace Parrot.Tests
 		public void ResizeByQueryString()
 		{
 			Assert.Equal(new Size(100, 75), SizeOf("media/photo.jpg?w=100"));
+			Assert.Equal(new Size(400, 300), SizeOf("media/photo.jpg?v=3"));
+		}
+
+		[Fact]
+		public void ImageBuilderReadsFromTheSiteAgainAndAgain()
+		{
+			for (var i = 0; i < 3; i++)
+				Assert.NotEmpty(new Parrot.Core.ImageBuilder(new Uri(_site.Url + "media/logo.png")).WithoutCache.Get().ImageData);
 		}
 
 		[Fact]

@@ -31,7 +31,14 @@ namespace Parrot.Cache
 			{
 				foreach (var action in _workQueue.GetConsumingEnumerable())
 				{
-					action.Invoke();
+					try
+					{
+						action.Invoke();
+					}
+					catch (Exception)
+					{
+						// a locked or vanished file: the next purge tries again
+					}
 					_lastRun = DateTime.Now;
 				}
 			}) {IsBackground = true};
@@ -86,7 +93,7 @@ namespace Parrot.Cache
 		public string GetMD5(string cacheKey)
 		{
 			var md5 = MD5.Create();
-			var bytes = Encoding.ASCII.GetBytes(cacheKey);
+			var bytes = Encoding.UTF8.GetBytes(cacheKey);
 			var hash = md5.ComputeHash(bytes);
 
 			var stringBuilder = new StringBuilder();

@@ -69,12 +69,12 @@ namespace Parrot.Cache
 		{
 			foreach (var folder in Directory.GetDirectories(path))
 			{
-				PurgeFolder(Path.Combine(path, folder));
+				PurgeFolder(folder);
 			}
 
 			foreach (var file in Directory.GetFiles(path))
 			{
-				var filePath = Path.Combine(path, file);
+				var filePath = file;
 				var lastRead = File.GetLastWriteTimeUtc(filePath);
 				var diff = DateTime.UtcNow - lastRead;
 				if (diff.TotalMinutes > CacheStorageFactory.Instance.ExpirationTimeout)

@@ -161,6 +161,7 @@ namespace Parrot.Core
 				graphics.DrawImage(_bitmap, 0, 0, outBitmap.Width, outBitmap.Height);
 			}
 
+			_bitmap.Dispose();
 			_bitmap = outBitmap;
 			Width = width;
 			Height = height;
@@ -181,6 +182,7 @@ namespace Parrot.Core
 			   new Rectangle(0, 0, myImage.Width, myImage.Height),
 			   0, 0, myImage.Width, myImage.Height, GraphicsUnit.Pixel, myImageAttributes);
 
+			myImage.Dispose();
 			myImage = myNewImage;
 			myGraphics.Dispose();
 			myImageAttributes.Dispose();
@@ -192,14 +194,15 @@ namespace Parrot.Core
 			var height = bottom - top;
 			var width = right - left;
 
-			width = width == 0 ? Width : width;
-			height = height == 0 ? Height : height;
+			width = width <= 0 ? Width : width;
+			height = height <= 0 ? Height : height;
 			
 			if (height > 0 && height < Height)
 			{
 				var diffHeight = Height - height;
 				var cropRect = top >= 0 ? new Rectangle(0, top, Width, height) : new Rectangle(0, diffHeight / 2, Width, height);
 				var croppedImage = _bitmap.Clone(cropRect, _bitmap.PixelFormat);
+				_bitmap.Dispose();
 				_bitmap = croppedImage;
 			}
 			Height = height;
@@ -209,6 +212,7 @@ namespace Parrot.Core
 				var diffWidth = Width - width;
 				var cropRect = left >= 0 ? new Rectangle(left, 0, width, Height) : new Rectangle(diffWidth / 2, 0, width, Height);
 				var croppedImage = _bitmap.Clone(cropRect, PixelFormat.Undefined);
+				_bitmap.Dispose();
 				_bitmap = croppedImage;
 			}
 			Width = width;

@@ -29,9 +29,10 @@ namespace Parrot.Core
 				}
 
 				var ext = "";
-				if (_imagePath.Contains('.'))
+				var fileName = Path.GetFileName(_imagePath.Split('?', '#')[0]);
+				if (fileName.Contains('.'))
 				{
-					ext = _imagePath.Substring(_imagePath.LastIndexOf('.')+1);
+					ext = fileName.Substring(fileName.LastIndexOf('.')+1);
 					md5.AppendFormat("|" + ext);
 				}
 
@@ -56,8 +57,10 @@ namespace Parrot.Core
 		private Image OpenFromSource(Uri uri)
 		{
 			var request = WebRequest.Create(uri);
-			var response = request.GetResponse();
-			return new Image(response.GetResponseStream());
+			using (var response = request.GetResponse())
+			{
+				return new Image(response.GetResponseStream());
+			}
 		}
 
 		private Image OpenFromSource(MediaData mediaData)
