@@ -75,13 +75,9 @@ namespace Parrot.Core
 		public void Save(string filePath, string imageFormat, bool forceCorrectExtension)
 		{
 			
-			var encoder2 = Encoder.Quality;
-			var encoder3 = Encoder.ColorDepth;
-			var encoderParam2 = new EncoderParameter(encoder2, (long)Configurator.Instance.Quality);
-			var encoderParam3 = new EncoderParameter(encoder3, 24L);
-			var jpegParams = new EncoderParameters(2);
-			jpegParams.Param[0] = encoderParam2;
-			jpegParams.Param[1] = encoderParam3;
+			var encoderParams = new EncoderParameters(2);
+			encoderParams.Param[0] = new EncoderParameter(Encoder.Quality, Configurator.Instance.Quality);
+			encoderParams.Param[1] = new EncoderParameter(Encoder.ColorDepth, 24L);
 
 			var matrix = new ColorMatrix(new[] {
 				new[]{1.0f, 0.0f, 0.0f, 0.0f, 0.0f},
@@ -111,7 +107,7 @@ namespace Parrot.Core
 					break;
 			}
 
-			_bitmap.Save(filePath, GetEncoderInfo(mimeType), jpegParams);
+			_bitmap.Save(filePath, GetEncoderInfo(mimeType), encoderParams);
 		}
 		
 		public static ImageCodecInfo GetEncoderInfo(string mimeType)
@@ -126,7 +122,7 @@ namespace Parrot.Core
 
 		public Image Resize(int width, int height, bool preserveAspectRatio, bool preventEnlarge)
 		{
-			var ratio = Convert.ToDouble((Convert.ToDouble(Width) / Convert.ToDouble(Height)));
+			var ratio = Convert.ToDouble(Width) / Convert.ToDouble(Height);
 
 			if ((height > 0) && (width > 0))
 			{
