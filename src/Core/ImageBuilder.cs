@@ -6,7 +6,6 @@ using System.Net;
 using System.Text;
 using EPiServer.Core;
 using Parrot.Cache;
-using Parrot.Core;
 
 namespace Parrot.Core
 {
@@ -22,10 +21,10 @@ namespace Parrot.Core
 		{
 			get
 			{
-				var md5 = new StringBuilder(_imagePath);
+				var cacheKey = new StringBuilder(_imagePath);
 				foreach (var transformation in _transformations)
 				{
-					md5.AppendFormat(transformation.GetCacheKey());
+					cacheKey.AppendFormat(transformation.GetCacheKey());
 				}
 
 				var ext = "";
@@ -33,10 +32,10 @@ namespace Parrot.Core
 				if (fileName.Contains('.'))
 				{
 					ext = fileName.Substring(fileName.LastIndexOf('.')+1);
-					md5.AppendFormat("|" + ext);
+					cacheKey.AppendFormat("|" + ext);
 				}
 
-				return md5.ToString();
+				return cacheKey.ToString();
 			}
 		}
 
@@ -85,9 +84,7 @@ namespace Parrot.Core
 		{
 			DateTime lastModified;
 			var bytes = GetBytes(requestedFormat, out lastModified);
-			var image = new Image(bytes) { LastCacheWriteTime = lastModified };
-
-			return image;
+			return new Image(bytes) { LastCacheWriteTime = lastModified };
 		}
 
 		private byte[] GetBytes(string requestedFormat, out DateTime lastModified)
@@ -188,9 +185,7 @@ namespace Parrot.Core
 
 			public override Image ApplyTransformation(Image image)
 			{
-				int width = Width;
-				int height = Height;
-				return image.Resize(width, height, PreserveAspectRatio, PreventEnlarge);
+				return image.Resize(Width, Height, PreserveAspectRatio, PreventEnlarge);
 			}
 		}
 
