@@ -99,7 +99,7 @@ namespace Parrot.Cache
 			var stringBuilder = new StringBuilder();
 			foreach (var val in hash)
 			{
-				stringBuilder.Append(val.ToString("x2").ToLower()); // hex format
+				stringBuilder.Append(val.ToString("x2")); // hex format
 			}
 			return stringBuilder.ToString();
 		}

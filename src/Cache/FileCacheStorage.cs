@@ -74,12 +74,11 @@ namespace Parrot.Cache
 
 			foreach (var file in Directory.GetFiles(path))
 			{
-				var filePath = file;
-				var lastRead = File.GetLastWriteTimeUtc(filePath);
-				var diff = DateTime.UtcNow - lastRead;
+				var lastWrite = File.GetLastWriteTimeUtc(file);
+				var diff = DateTime.UtcNow - lastWrite;
 				if (diff.TotalMinutes > CacheStorageFactory.Instance.ExpirationTimeout)
 				{
-					File.Delete(filePath);
+					File.Delete(file);
 				}
 			}
 
@@ -89,10 +88,10 @@ namespace Parrot.Cache
 
 		private static string GetFilename(string cacheKey)
 		{
-			string alteredName = null;
+			string extension = null;
 			if (cacheKey.Contains('|'))
 			{
-				alteredName = cacheKey.Substring(cacheKey.IndexOf('|') + 1);
+				extension = cacheKey.Substring(cacheKey.IndexOf('|') + 1);
 			}
 
 			var hashName = CacheStorageFactory.Instance.GetMD5(cacheKey);
@@ -104,9 +103,9 @@ namespace Parrot.Cache
 			}
 
 			var filename = Path.Combine(path, hashName);
-			if (alteredName != null)
+			if (extension != null)
 			{
-				filename = filename + "." + alteredName;
+				filename = filename + "." + extension;
 			}
 
 			return filename;

@@ -16,15 +16,15 @@ namespace Parrot.Cache
 
 		private string GetFilename(string cacheKey)
 		{
-			string alteredName = null;
+			string extension = null;
 			if (cacheKey.Contains('|'))
 			{
-				alteredName = cacheKey.Substring(cacheKey.IndexOf('|') + 1);
+				extension = cacheKey.Substring(cacheKey.IndexOf('|') + 1);
 			}
 
 			var hashName = CacheStorageFactory.Instance.GetMD5(cacheKey);
 			
-			return hashName + "." + alteredName;
+			return hashName + "." + extension;
 		}
 
 		public void StoreFile(string cacheKey, byte[] content)
@@ -93,8 +93,8 @@ namespace Parrot.Cache
 			{
 				foreach (var file in store.GetFileNames(directory + "/*"))
 				{
-					var lastRead = store.GetLastWriteTime(directory + "/" + file).UtcDateTime;
-					var diff = DateTime.UtcNow - lastRead;
+					var lastWrite = store.GetLastWriteTime(directory + "/" + file).UtcDateTime;
+					var diff = DateTime.UtcNow - lastWrite;
 					if (diff.TotalMinutes > CacheStorageFactory.Instance.ExpirationTimeout)
 					{
 						store.DeleteFile(directory + "/" + file);
