@@ -75,9 +75,9 @@ namespace Parrot.Web
 			if(lastModified > now)
 				lastModified = new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc);
 			var eTag = GenerateETag(lastModified, now);
-			var contentType = VirtualPathUtility.GetFileName(requestedPath);
-			if (contentType != null)
-				context.Response.ContentType = MimeMapping.GetMimeMapping(contentType);
+			var fileName = VirtualPathUtility.GetFileName(requestedPath);
+			if (fileName != null)
+				context.Response.ContentType = MimeMapping.GetMimeMapping(fileName);
 			context.Response.Cache.SetExpires(now.AddYears(10));
 			context.Response.Cache.SetLastModified(lastModified);
 			context.Response.Cache.SetETag(eTag);

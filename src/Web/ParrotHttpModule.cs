@@ -14,12 +14,11 @@ namespace Parrot.Web
 		{
 			var ctx = ((HttpApplication)sender).Context;
 
-			if ((ctx.Request.Path.ToLower().Contains(".jpg") || ctx.Request.Path.ToLower().Contains(".png")))
+			if (ctx.Request.Path.ToLower().Contains(".jpg") || ctx.Request.Path.ToLower().Contains(".png"))
             {
 				if (ctx.Request.QueryString.Count > 0)
 				{
-					var handler = new ParrotHttpHandler();
-					ctx.Handler = handler;
+					ctx.Handler = new ParrotHttpHandler();
 				}
 
 			}
